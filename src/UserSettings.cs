@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Text.Json;
+using App.Strings;
+
+namespace Launcher;
+
+/// <summary>
+/// JSON-backed launcher settings; defaults apply for any missing property.
+/// </summary>
+internal class UserSettings
+{
+    private bool closeToTray;
+
+    public bool CloseToTray
+    {
+        get => closeToTray;
+        set => closeToTray = value;
+    }
+
+    private bool autoUpdate = true;
+
+    public bool AutoUpdate
+    {
+        get => autoUpdate;
+        set => autoUpdate = value;
+    }
+
+    private bool fullscreenGames;
+
+    public bool FullscreenGames
+    {
+        get => fullscreenGames;
+        set => fullscreenGames = value;
+    }
+
+    private bool shareStats = true;
+
+    public bool ShareStats
+    {
+        get => shareStats;
+        set => shareStats = value;
+    }
+
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
+    private string lastGame;
+
+    public string LastGame
+    {
+        get => lastGame;
+        set => lastGame = value;
+    }
+
+    private static string FilePath => Path.Combine(AppEnvironment.BaseDir, StringTable.GetString75());
+
+    /// <summary>
+    /// Missing, unreadable or corrupt files, and a JSON null, all yield defaults, so startup never
+    /// fails on settings.
+    /// </summary>
+    public static UserSettings Load()
+    {
+        try
+        {
+            if (File.Exists(FilePath))
+                return JsonSerializer.Deserialize<UserSettings>(File.ReadAllText(FilePath)) ?? new UserSettings();
+        }
+        catch (Exception)
+        {
+        }
+
+        return new UserSettings();
+    }
+
+    /// <summary>
+    /// Failures are silently dropped; a failed save keeps the earlier file.
+    /// </summary>
+    public void Save()
+    {
+        try
+        {
+            Directory.CreateDirectory(AppEnvironment.BaseDir);
+            string tempPath = FilePath + StringTable.GetString76();
+
+            // Writes to a temp file and then moves it over the target, so a crash mid-write leaves
+            // the old settings intact.
+            File.WriteAllText(tempPath, JsonSerializer.Serialize(this, JsonOptions));
+            File.Move(tempPath, FilePath, true);
+        }
+        catch (Exception)
+        {
+        }
+    }
+}
