@@ -61,6 +61,25 @@ internal sealed class LauncherForm : Form
 
     private static string UiRoot => StringTable.GetString18();
 
+    /// <summary>Mono's Windows Forms has no Control.DeviceDpi; there the layout falls back to 96 DPI.</summary>
+    private new int DeviceDpi
+    {
+        get
+        {
+            try
+            {
+                return FormDeviceDpi();
+            }
+            catch (MissingMethodException)
+            {
+                return 96;
+            }
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private int FormDeviceDpi() => base.DeviceDpi;
+
     public LauncherForm(string? baseDir, bool startHidden)
     {
         settings = UserSettings.Load();
