@@ -75,13 +75,33 @@ public class BridgeTests
     }
 
     [Fact]
-    public void ClosingWithCloseToTrayHidesToTheTray()
+    public void ClearingDataAsksThenEmptiesTheProfileAndNotifiesOnce()
     {
-        using var launched = new LaunchedForm("{\"CloseToTray\":true}");
-        launched.Form.Close();
-        LaunchedForm.Pump(200);
-        Assert.False(launched.Form.IsDisposed);
-        Assert.False(launched.Form.Visible);
-        Assert.True(launched.Get<NotifyIcon>("tray").Visible);
+        using var launched = new LaunchedForm();
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(AppEnvironment.DataDir).FullName, "cookies"), "");
+        var asked = LaunchedForm.AnswerMessageBox(DialogResult.OK);
+        launched.Send(StringTable.GetString30(), StringTable.GetString41());
+        LaunchedForm.PumpUntil(() => asked.IsCompleted && launched.State.GetProperty("notice").GetString() == StringTable.GetString110());
+        Assert.Empty(Directory.GetFileSystemEntries(AppEnvironment.DataDir));
+        launched.Send(StringTable.GetString30(), StringTable.GetString37());
+        Assert.Null(launched.State.GetProperty("notice").GetString());
+    }
+
+    [Fact]
+    public void ClosingOrAHiddenStartWithCloseToTrayGoesToTheTray()
+    {
+        using (var launched = new LaunchedForm("{\"CloseToTray\":true}"))
+        {
+            launched.Form.Close();
+            LaunchedForm.Pump(200);
+            Assert.False(launched.Form.IsDisposed);
+            Assert.False(launched.Form.Visible);
+            Assert.True(launched.Get<NotifyIcon>("tray").Visible);
+        }
+        using (var launched = new LaunchedForm("{\"CloseToTray\":true}", startHidden: true))
+        {
+            Assert.False(launched.Form.Visible);
+            Assert.True(launched.Get<NotifyIcon>("tray").Visible);
+        }
     }
 }
