@@ -38,6 +38,8 @@ public class CatalogTests
         });
         Assert.True(splash.Visible);
         Assert.Equal("Web Game" + StringTable.GetString60(), launched.Get<string>("targetName"));
+        using var screen = new Bitmap(splash.Width, splash.Height);
+        splash.DrawToBitmap(screen, splash.ClientRectangle);
     }
 
     [Fact]
