@@ -43,10 +43,9 @@ internal sealed class LaunchedForm : IDisposable
     public CoreWebView2 Ui => Get<WebView2>("ui").CoreWebView2;
     public CoreWebView2 Web => Get<WebView2>("web").CoreWebView2;
 
-    public List<JsonElement> Posted =>
-        posted.ToString().Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
-
-    public List<JsonElement> States => Posted.Where(message => message.TryGetProperty("settings", out _)).ToList();
+    public List<JsonElement> States =>
+        posted.ToString().Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement)
+            .Where(message => message.TryGetProperty("settings", out _)).ToList();
 
     public JsonElement State => States.Last();
 
