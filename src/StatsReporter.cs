@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -44,7 +45,8 @@ internal static class StatsReporter
         {
             byte[] payload = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new {
                 v = 1, uuid = GetOrCreateId(), target = game, src = detail ?? StringTable.GetString100(),
-                runtime = Math.Clamp(minutes, 0, 720), os = GetAppVersion(), arch = GetOsName(),
+                runtime = Math.Clamp(minutes, 0, 720), version = GetAppVersion(), os = GetOsName(),
+                arch = RuntimeInformation.OSArchitecture.ToString(),
                 ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds() }));
             using var request = new HttpRequestMessage(HttpMethod.Post, target) { Content = new ByteArrayContent(payload) };
             request.Content.Headers.ContentType = new MediaTypeHeaderValue(StringTable.GetString141());
