@@ -50,7 +50,6 @@ namespace Microsoft.Web.WebView2.Core
         private readonly WebView2 owner;
         private readonly SynchronizationContext uiThread = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
         private readonly List<Regex> filters = [];
-        private readonly Dictionary<string, string> folderMappings = [];
         private string document = "about:blank";
 
         internal CoreWebView2(WebView2 owner, CoreWebView2Environment environment)
@@ -78,8 +77,10 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2LaunchingExternalUriSchemeEventArgs> LaunchingExternalUriScheme;
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
 
-        public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) =>
-            folderMappings[hostName] = folderPath;
+        // No page is loaded, so the mapped folder is never read.
+        public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind)
+        {
+        }
 
         /// <summary>Filters use the control's wildcards: * for any run of characters, ? for one.</summary>
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext resourceContext) =>
