@@ -45,7 +45,7 @@ internal sealed class LauncherForm : Form
     private string? targetName;
     private string? targetSubtext;
     private readonly NotifyIcon tray;
-    private readonly string? restartDir;
+    private readonly string? logDirectory;
     private readonly bool hideOnStart;
     private readonly UserSettings settings;
     private AppEntry? activeGame;
@@ -80,10 +80,10 @@ internal sealed class LauncherForm : Form
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private int FormDeviceDpi() => base.DeviceDpi;
 
-    public LauncherForm(string? baseDir, bool startHidden)
+    public LauncherForm(string? logDirectory, bool startHidden)
     {
         settings = UserSettings.Load();
-        restartDir = baseDir;
+        this.logDirectory = logDirectory;
         hideOnStart = startHidden;
 
         Text = StringTable.GetString21();
@@ -167,8 +167,8 @@ internal sealed class LauncherForm : Form
                 // Waits at most 2 s so a slow stats endpoint cannot hold up process exit.
                 ReportActiveTimeAsync().Wait(TimeSpan.FromSeconds(2));
             }
-            // A run with restartDir set is the screenshot run; it never applies updates on exit.
-            if (restartDir == null)
+            // A run with logDirectory set is the screenshot run; it never applies updates on exit.
+            if (logDirectory == null)
             {
                 UpdateService.ApplyUpdatesOnExit();
             }
@@ -290,7 +290,7 @@ internal sealed class LauncherForm : Form
         core2.ContainsFullScreenElementChanged += (_, _) =>
             SetFullscreen(core2.ContainsFullScreenElement || appFullscreen);
 
-        if (restartDir != null)
+        if (logDirectory != null)
         {
             var started = false;
             // NavigationCompleted fires for every catalog navigation. The flag makes sure the tour
@@ -307,10 +307,10 @@ internal sealed class LauncherForm : Form
         }
 
         ui.Source = new Uri(UiRoot + StringTable.GetString139());
-        StatsReporter.Enabled = settings.ShareStats && (restartDir == null || StatsReporter.LocalTest);
+        StatsReporter.Enabled = settings.ShareStats && (logDirectory == null || StatsReporter.LocalTest);
         StatsReporter.Report(StringTable.GetString140(), StringTable.GetString100(), 0);
 
-        if (restartDir == null && settings.AutoUpdate)
+        if (logDirectory == null && settings.AutoUpdate)
         {
             await CheckForUpdatesAsync();
         }
@@ -681,9 +681,9 @@ internal sealed class LauncherForm : Form
         web.CoreWebView2.Navigate(game.Url);
         ShowGame();
         PushState();
-        // The screenshot run, which has restartDir set, never switches to fullscreen. Apps never
+        // The screenshot run, which has logDirectory set, never switches to fullscreen. Apps never
         // open fullscreen either.
-        if (settings.FullscreenGames && !game.IsApp && !fullscreen && restartDir == null)
+        if (settings.FullscreenGames && !game.IsApp && !fullscreen && logDirectory == null)
         {
             appFullscreen = true;
             SetFullscreen(true);
@@ -1017,7 +1017,7 @@ internal sealed class LauncherForm : Form
     {
         // Only a user close with close-to-tray enabled, outside the screenshot run and not an
         // explicit exit, is turned into hiding.
-        if (exitRequested || e.CloseReason != CloseReason.UserClosing || !settings.CloseToTray || restartDir != null)
+        if (exitRequested || e.CloseReason != CloseReason.UserClosing || !settings.CloseToTray || logDirectory != null)
         {
             return;
         }
@@ -1057,18 +1057,18 @@ internal sealed class LauncherForm : Form
     // ---------------------------------------------------------- screenshots
 
     /// <summary>Walks through the catalog and a few games, saving a screenshot of each
-    /// step into the data directory, then exits.</summary>
+    /// step into the log directory, then exits.</summary>
     private async Task RunScreenshotTourAsync()
     {
-        var logPath = Path.Combine(restartDir!, StringTable.GetString112());
+        var logPath = Path.Combine(logDirectory!, StringTable.GetString112());
         try
         {
-            Directory.CreateDirectory(restartDir!);
+            Directory.CreateDirectory(logDirectory!);
             await Task.Delay(1500);
-            await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString113()));
+            await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString113()));
             PostToUi(StringTable.GetString114(), StringTable.GetString115());
             await Task.Delay(300);
-            await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString116()));
+            await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString116()));
             PostToUi(StringTable.GetString114(), StringTable.GetString117());
 
             string[] tabs = [StringTable.GetString118(), StringTable.GetString119(), StringTable.GetString120(), StringTable.GetString104(), StringTable.GetString103()];
@@ -1076,7 +1076,7 @@ internal sealed class LauncherForm : Form
             {
                 PostToUi(StringTable.GetString121(), tab);
                 await Task.Delay(500);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString122() + tab + StringTable.GetString123()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString122() + tab + StringTable.GetString123()));
             }
 
             PostToUi(StringTable.GetString124(), null);
@@ -1087,11 +1087,11 @@ internal sealed class LauncherForm : Form
             {
                 PostToUi(StringTable.GetString38(), app.Id);
                 await Task.Delay(1300);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString125()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString125()));
                 OpenGame(app.Id);
                 await Task.WhenAny(gameReady!.Task, Task.Delay(30000));
                 await Task.Delay(4000);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString126()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString126()));
                 EscapeGame();
             }
 
@@ -1101,7 +1101,7 @@ internal sealed class LauncherForm : Form
                 OpenGame(featured.Id);
                 await Task.WhenAny(gameReady!.Task, Task.Delay(30000));
                 await Task.Delay(1500);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString128()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString128()));
                 EscapeGame();
             }
 
@@ -1110,7 +1110,7 @@ internal sealed class LauncherForm : Form
             {
                 PostToUi(StringTable.GetString38(), special.Id);
                 await Task.Delay(1300);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString129()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString129()));
             }
 
             var steam = AppCatalog.LoadAll().FirstOrDefault(e => e.Type == StringTable.GetString36());
@@ -1118,7 +1118,7 @@ internal sealed class LauncherForm : Form
             {
                 PostToUi(StringTable.GetString38(), steam.Id);
                 await Task.Delay(1300);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString130()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString130()));
             }
 
             // Selecting the first catalog entry again resets the detail view before the web game
@@ -1131,15 +1131,15 @@ internal sealed class LauncherForm : Form
             {
                 OpenGame(webGame.Id);
                 await Task.Delay(400);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString131()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString131()));
                 await Task.WhenAny(gameReady!.Task, Task.Delay(30000));
                 // Waits the full 25 s after loading so the capture shows the game actually
                 // running, not its splash.
                 await Task.Delay(25000);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString132()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString132()));
                 ShowCatalog();
                 await Task.Delay(1000);
-                await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString133()));
+                await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString133()));
             }
 
             // Makes the UI show an "update ready" state just for the last screenshot. No real
@@ -1147,7 +1147,7 @@ internal sealed class LauncherForm : Form
             readyVersion = StringTable.GetString134();
             PushState();
             await Task.Delay(500);
-            await CaptureScreenshotAsync(Path.Combine(restartDir!, StringTable.GetString135()));
+            await CaptureScreenshotAsync(Path.Combine(logDirectory!, StringTable.GetString135()));
             File.WriteAllText(logPath, StringTable.GetString136());
         }
         catch (Exception ex)
