@@ -41,9 +41,9 @@ internal sealed class LauncherForm : Form
     private readonly Panel splash = new BufferedPanel();
     private Image? splashImage;
     private string? splashText;
-    private Image? target;
-    private string? targetName;
-    private string? targetSubtext;
+    private Image? errorIcon;
+    private string? errorTitle;
+    private string? errorText;
     private readonly NotifyIcon tray;
     private readonly string? logDirectory;
     private readonly bool hideOnStart;
@@ -743,14 +743,14 @@ internal sealed class LauncherForm : Form
         var iconPath = AppCatalog.ResolveLocalFile(entry.Icon);
         try
         {
-            target = iconPath != null ? Image.FromStream(new MemoryStream(File.ReadAllBytes(iconPath))) : null;
+            errorIcon = iconPath != null ? Image.FromStream(new MemoryStream(File.ReadAllBytes(iconPath))) : null;
         }
         catch (Exception)
         {
-            target = null;
+            errorIcon = null;
         }
-        targetName = entry.Name + StringTable.GetString60();
-        targetSubtext = StringTable.GetString61();
+        errorTitle = entry.Name + StringTable.GetString60();
+        errorText = StringTable.GetString61();
         splash.Visible = true;
         splash.BringToFront();
         splash.Invalidate();
@@ -758,9 +758,9 @@ internal sealed class LauncherForm : Form
 
     private void ClearLoadError()
     {
-        target?.Dispose();
-        target = null;
-        targetName = null;
+        errorIcon?.Dispose();
+        errorIcon = null;
+        errorTitle = null;
     }
 
     /// <summary>Shows a game's own art over a splash window while it starts up.</summary>
@@ -800,8 +800,8 @@ internal sealed class LauncherForm : Form
         await Task.Delay(1500);
         // The splash is hidden only when no other game was opened in the meantime, because that
         // would have replaced gameReady. It also stays up when a load error is being shown, which
-        // sets targetName.
-        if (ReferenceEquals(gameReady?.Task, navigation) && targetName == null)
+        // sets errorTitle.
+        if (ReferenceEquals(gameReady?.Task, navigation) && errorTitle == null)
         {
             splash.Visible = false;
         }
@@ -811,7 +811,7 @@ internal sealed class LauncherForm : Form
     {
         var graphics = e.Graphics;
         graphics.Clear(AppBack);
-        if (targetName != null)
+        if (errorTitle != null)
         {
             PaintLoadError(graphics);
             return;
@@ -847,21 +847,21 @@ internal sealed class LauncherForm : Form
         // roughly centred vertically.
         var y = rect.Height / 2 - (int)(150f * scale);
         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-        if (target != null)
+        if (errorIcon != null)
         {
-            graphics.DrawImage(target, (rect.Width - iconSize) / 2, y, iconSize, iconSize);
+            graphics.DrawImage(errorIcon, (rect.Width - iconSize) / 2, y, iconSize, iconSize);
         }
         y += iconSize + (int)(24f * scale);
         var flags = TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak;
         using (var titleFont = new Font(StringTable.GetString64(), 18f))
         {
-            TextRenderer.DrawText(graphics, targetName, titleFont,
+            TextRenderer.DrawText(graphics, errorTitle, titleFont,
                 new Rectangle((rect.Width - textWidth) / 2, y, textWidth, (int)(40f * scale)), Color.White, flags);
         }
         y += (int)(48f * scale);
         using (var bodyFont = new Font(StringTable.GetString22(), 11f))
         {
-            TextRenderer.DrawText(graphics, targetSubtext, bodyFont,
+            TextRenderer.DrawText(graphics, errorText, bodyFont,
                 new Rectangle((rect.Width - textWidth) / 2, y, textWidth, (int)(80f * scale)), Color.FromArgb(169, 184, 174), flags);
         }
     }
@@ -879,7 +879,7 @@ internal sealed class LauncherForm : Form
         web.Focus();
         // Coming back from the catalog while the game is still loading, or after it failed, puts
         // the splash back over the web view.
-        if (targetName != null || (splashImage != null && gameReady?.Task is { IsCompleted: false }))
+        if (errorTitle != null || (splashImage != null && gameReady?.Task is { IsCompleted: false }))
         {
             splash.Visible = true;
             splash.BringToFront();

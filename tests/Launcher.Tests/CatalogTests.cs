@@ -37,7 +37,7 @@ public class CatalogTests
             NavigationId = launched.Get<ulong>("pendingNav"), IsSuccess = false, WebErrorStatus = CoreWebView2WebErrorStatus.Unknown,
         });
         Assert.True(splash.Visible);
-        Assert.Equal("Web Game" + StringTable.GetString60(), launched.Get<string>("targetName"));
+        Assert.Equal("Web Game" + StringTable.GetString60(), launched.Get<string>("errorTitle"));
         using var screen = new Bitmap(splash.Width, splash.Height);
         splash.DrawToBitmap(screen, splash.ClientRectangle);
     }
