@@ -57,7 +57,7 @@ internal sealed class LauncherForm : Form
     private bool fullscreen;
     private bool appFullscreen;
     private bool exitRequested;
-    private string? installError;
+    private string? notice;
 
     private static string UiRoot => StringTable.GetString18();
 
@@ -580,14 +580,14 @@ internal sealed class LauncherForm : Form
             await web.CoreWebView2.Profile.ClearBrowsingDataAsync();
             // The notice is sent in one push only and then cleared, so later pushes do not repeat
             // it.
-            installError = StringTable.GetString110();
+            notice = StringTable.GetString110();
         }
         catch (Exception)
         {
-            installError = StringTable.GetString111();
+            notice = StringTable.GetString111();
         }
         PushState();
-        installError = null;
+        notice = null;
     }
 
     private void PushState()
@@ -601,7 +601,7 @@ internal sealed class LauncherForm : Form
             installed = UpdateService.IsInstalled,
             ready = UpdateService.ReadyVersion ?? readyVersion,
             status = readyVersion != null ? StringTable.GetString37() : UpdateService.Status,
-            notice = installError,
+            notice,
             settings = new
             {
                 closeToTray = settings.CloseToTray,
