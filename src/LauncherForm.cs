@@ -262,15 +262,15 @@ internal sealed class LauncherForm : Form
         };
 
         await web.EnsureCoreWebView2Async(env);
-        var core2 = web.CoreWebView2;
-        LockDown(core2);
+        var gameCore = web.CoreWebView2;
+        LockDown(gameCore);
         // The game view gets no web messaging, so a game page can never send commands to
         // OnUiMessage.
-        core2.Settings.IsWebMessageEnabled = false;  // games get no launcher bridge
-        core2.Settings.AreHostObjectsAllowed = false;
-        LauncherAuth.RegisterResourceFilters(core2, AppCatalog.LoadAll());
-        core2.NavigationStarting += OnGameNavigationStarting;
-        core2.NewWindowRequested += static (_, e) =>
+        gameCore.Settings.IsWebMessageEnabled = false;  // games get no launcher bridge
+        gameCore.Settings.AreHostObjectsAllowed = false;
+        LauncherAuth.RegisterResourceFilters(gameCore, AppCatalog.LoadAll());
+        gameCore.NavigationStarting += OnGameNavigationStarting;
+        gameCore.NewWindowRequested += static (_, e) =>
         {
             e.Handled = true;
             // Popups that scripts open without a user gesture are dropped silently.
@@ -279,16 +279,16 @@ internal sealed class LauncherForm : Form
                 AppEnvironment.OpenInBrowser(e.Uri);
             }
         };
-        core2.NavigationCompleted += OnGameNavigationCompleted;
-        core2.DocumentTitleChanged += (_, _) =>
+        gameCore.NavigationCompleted += OnGameNavigationCompleted;
+        gameCore.DocumentTitleChanged += (_, _) =>
         {
             if (activeGame != null)
             {
                 Text = activeGame.Name + StringTable.GetString66();
             }
         };
-        core2.ContainsFullScreenElementChanged += (_, _) =>
-            SetFullscreen(core2.ContainsFullScreenElement || appFullscreen);
+        gameCore.ContainsFullScreenElementChanged += (_, _) =>
+            SetFullscreen(gameCore.ContainsFullScreenElement || appFullscreen);
 
         if (logDirectory != null)
         {
@@ -433,13 +433,13 @@ internal sealed class LauncherForm : Form
             {
                 return;
             }
-            var b = doc.RootElement;
-            action = Str(b, StringTable.GetString30());
-            id = Str(b, StringTable.GetString31());
-            key = Str(b, StringTable.GetString32());
+            var root = doc.RootElement;
+            action = Str(root, StringTable.GetString30());
+            id = Str(root, StringTable.GetString31());
+            key = Str(root, StringTable.GetString32());
             // Only real JSON booleans are accepted. A string such as "true" leaves enabled null,
             // and the command is then ignored.
-            enabled = b.TryGetProperty(StringTable.GetString33(), out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
+            enabled = root.TryGetProperty(StringTable.GetString33(), out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
                 ? v.GetBoolean() : null;
         }
         catch (JsonException)
