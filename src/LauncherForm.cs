@@ -829,7 +829,7 @@ internal sealed class LauncherForm : Form
         var height = splashImage.Height * scale;
         graphics.InterpolationMode = InterpolationMode.HighQualityBilinear;
         graphics.DrawImage(splashImage, (rect.Width - width) / 2f, (rect.Height - height) / 2f, width, height);
-        using var shade = new SolidBrush(Color.FromArgb(170, 6, 8, 13));
+        using var shade = new SolidBrush(Color.FromArgb(170, AppBack));
         graphics.FillRectangle(shade, 0, rect.Height - 64, rect.Width, 64);
         using var font = new Font(StringTable.GetString64(), 13f);
         TextRenderer.DrawText(graphics, splashText, font, new Rectangle(0, rect.Height - 64, rect.Width, 64),
