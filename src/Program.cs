@@ -14,7 +14,6 @@ internal static class Program
     [STAThread]
     private static void Main(string[] args)
     {
-        string logDirectory = null;
         // Velopack must run before any UI so install and uninstall hooks can act and exit early;
         // auto-apply is off so updates only apply through the verified path.
         VelopackApp.Build()
@@ -26,7 +25,7 @@ internal static class Program
         Application.SetCompatibleTextRenderingDefault(false);
         int index = Array.IndexOf(args, StringTable.GetString71());
         // Log directory is the argument after the flag; a flag given last is ignored.
-        logDirectory = index >= 0 && index + 1 < args.Length ? Path.GetFullPath(args[index + 1]) : null;
+        string logDirectory = index >= 0 && index + 1 < args.Length ? Path.GetFullPath(args[index + 1]) : null;
         bool autostart = args.Contains(StringTable.GetString72());
 
         void WriteCrashLog(object error)
