@@ -17,13 +17,7 @@ internal static class StatsReporter
 {
     private const string StatsUrl = "https://updates.example/stats/count.php";
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(5) };
-    private static bool enabled;
-
-    public static bool Enabled
-    {
-        get => enabled;
-        set => enabled = value;
-    }
+    public static bool Enabled { get; set; }
 
     public static bool LocalTest => false;
 

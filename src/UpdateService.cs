@@ -13,20 +13,12 @@ internal static class UpdateService
     public const string ReleasesUrl = "https://updates.example/releases";
     private static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(30) };
     private static LauncherUpdateManager manager;
-    private static string status = StringTable.GetString94();
     private static UpdateInfo readyUpdate;
     private static Task<bool> checkTask;
 
     public static string ReadyVersion => readyUpdate?.TargetFullRelease.Version.ToString();
 
-    public static string Status
-    {
-        get
-        {
-            return status;
-        }
-        private set => status = value;
-    }
+    public static string Status { get; private set; } = StringTable.GetString94();
 
     public static string CurrentVersion { get { try { return Manager.CurrentVersion?.ToString(); } catch { return null; } } }
     public static bool IsInstalled { get { try { return Manager.IsInstalled; } catch { return false; } } }

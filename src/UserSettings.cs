@@ -10,46 +10,17 @@ namespace Launcher;
 /// </summary>
 internal class UserSettings
 {
-    private bool closeToTray;
+    public bool CloseToTray { get; set; }
 
-    public bool CloseToTray
-    {
-        get => closeToTray;
-        set => closeToTray = value;
-    }
+    public bool AutoUpdate { get; set; } = true;
 
-    private bool autoUpdate = true;
+    public bool FullscreenGames { get; set; }
 
-    public bool AutoUpdate
-    {
-        get => autoUpdate;
-        set => autoUpdate = value;
-    }
-
-    private bool fullscreenGames;
-
-    public bool FullscreenGames
-    {
-        get => fullscreenGames;
-        set => fullscreenGames = value;
-    }
-
-    private bool shareStats = true;
-
-    public bool ShareStats
-    {
-        get => shareStats;
-        set => shareStats = value;
-    }
+    public bool ShareStats { get; set; } = true;
 
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
-    private string lastGame;
 
-    public string LastGame
-    {
-        get => lastGame;
-        set => lastGame = value;
-    }
+    public string LastGame { get; set; }
 
     private static string FilePath => Path.Combine(AppEnvironment.BaseDir, StringTable.GetString75());
 
