@@ -28,9 +28,9 @@ internal static class StatsReporter
     /// Fire-and-forget; ReportAsync catches its own errors, so the dropped task cannot fault
     /// unobserved.
     /// </summary>
-    public static void Report(string game, string detail = "", int minutes = 0) => ReportAsync(game, detail, minutes);
+    public static void Report(string eventName, string detail = "", int minutes = 0) => ReportAsync(eventName, detail, minutes);
 
-    public static async Task ReportAsync(string game, string detail = "", int minutes = 0)
+    public static async Task ReportAsync(string eventName, string detail = "", int minutes = 0)
     {
         string target = Target;
         // Nothing is sent unless the user opted in and this is an installed build.
@@ -38,7 +38,7 @@ internal static class StatsReporter
         try
         {
             byte[] payload = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new {
-                v = 1, uuid = GetOrCreateId(), target = game, src = detail ?? StringTable.GetString100(),
+                v = 1, uuid = GetOrCreateId(), target = eventName, src = detail ?? StringTable.GetString100(),
                 runtime = Math.Clamp(minutes, 0, 720), version = GetAppVersion(), os = GetOsName(),
                 arch = RuntimeInformation.OSArchitecture.ToString(),
                 ts = DateTimeOffset.UtcNow.ToUnixTimeSeconds() }));
