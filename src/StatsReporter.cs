@@ -28,7 +28,7 @@ internal static class StatsReporter
     /// Fire-and-forget; ReportAsync catches its own errors, so the dropped task cannot fault
     /// unobserved.
     /// </summary>
-    public static void Report(string eventName, string detail = "", int minutes = 0) => ReportAsync(eventName, detail, minutes);
+    public static void Report(string eventName, string detail = "", int minutes = 0) => _ = ReportAsync(eventName, detail, minutes);
 
     public static async Task ReportAsync(string eventName, string detail = "", int minutes = 0)
     {
